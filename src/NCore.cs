@@ -12,7 +12,7 @@ namespace Neurotec
 		public const string DllName = "Nffv.dll";
 
 		[DllImport(DllName, CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Unicode)]
-		private static extern Int32 NCoreGetInfo(NLibraryInfo value);
+		private static extern Int32 NCoreGetInfo([Out] NLibraryInfo value);
 
 		[DllImport(DllName, CallingConvention = CallingConvention.StdCall)]
 		private static extern void NffvFreeMemory(IntPtr pBlock);

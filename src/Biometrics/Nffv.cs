@@ -22,7 +22,7 @@ namespace Neurotec.Biometrics
 
 		#region Unmanaged functions
 		[DllImport(DllName, CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Unicode)]
-		private static extern Int32 NffvGetInfo(NLibraryInfo value);
+		private static extern Int32 NffvGetInfo([Out] NLibraryInfo value);
 
 		[DllImport(DllName, CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Unicode)]
 		private static extern Int32 NffvGetAvailableScannerModules(out IntPtr szValue);
