@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Threading.Tasks;
+using System.Threading;
 using System.Text;
 using Neurotec.Biometrics;
 using Xunit;
@@ -110,7 +110,7 @@ namespace Security.Tests
 				Environment.SetEnvironmentVariable("NFFV_SCANNER_DIR", Path.Combine(folder, "missing"));
 				Assert.Null(nffv.Enroll(100, out status));
 				Assert.Equal(NffvStatus.NoScanner, status);
-				Assert.Equal(1, nffv.Users.Count);
+				Assert.Single(nffv.Users);
 			}
 		}
 
@@ -176,15 +176,15 @@ namespace Security.Tests
 			}
 			using (Nffv nffv = new Nffv(db, Password))
 			{
-				Assert.Equal(1, nffv.Users.Count);
+				Assert.Single(nffv.Users);
 				NffvUser kept = nffv.Users[0];
 				Assert.Equal(2, kept.Id);
 				nffv.Users.Clear();
-				Assert.Equal(0, nffv.Users.Count);
+				Assert.Empty(nffv.Users);
 				Assert.Throws<ObjectDisposedException>(() => kept.Id);
 			}
 			using (Nffv nffv = new Nffv(db, Password))
-				Assert.Equal(0, nffv.Users.Count);
+				Assert.Empty(nffv.Users);
 		}
 
 		[Fact]
@@ -259,10 +259,12 @@ namespace Security.Tests
 			using (Nffv nffv = new Nffv(db, Password))
 			{
 				NffvStatus status = NffvStatus.None;
-				Task<NffvUser> enroll = Task.Run(() => nffv.Enroll(60000, out status));
-				while (!enroll.Wait(20))
+				NffvUser user = null;
+				Thread enroll = new Thread(() => user = nffv.Enroll(60000, out status));
+				enroll.Start();
+				while (!enroll.Join(20))
 					nffv.Cancel();
-				Assert.Null(enroll.Result);
+				Assert.Null(user);
 				Assert.Equal(NffvStatus.UserCanceled, status);
 			}
 		}
