@@ -464,52 +464,38 @@ static int32_t ReadPgm(const char *path, User *scan)
 {
 	FILE *f = fopen(path, "rb");
 	uint32_t values[3];
-	int i, c;
-	size_t size;
+	int i = 0, c = 0;
+	int32_t result = EFormat;
 	if (!f)
 		return EIO;
 	if (fgetc(f) != 'P' || fgetc(f) != '5')
-	{
-		fclose(f);
-		return EFormat;
-	}
-	c = fgetc(f);
-	for (i = 0; i != 3; i++)
-	{
-		while (c == ' ' || c == '\t' || c == '\r' || c == '\n' || c == '#')
+		i = -1;
+	else
+		for (c = fgetc(f); i != 3; i++)
 		{
-			if (c == '#')
-				while (c != '\n' && c != EOF)
-					c = fgetc(f);
-			c = fgetc(f);
+			while (c == ' ' || c == '\t' || c == '\r' || c == '\n' || c == '#')
+			{
+				if (c == '#')
+					while (c != '\n' && c != EOF)
+						c = fgetc(f);
+				c = fgetc(f);
+			}
+			if (c < '0' || c > '9')
+				break;
+			for (values[i] = 0; c >= '0' && c <= '9' && values[i] < 1 << 16; c = fgetc(f))
+				values[i] = values[i] * 10 + (c - '0');
 		}
-		if (c < '0' || c > '9')
-			break;
-		for (values[i] = 0; c >= '0' && c <= '9' && values[i] < 1 << 16; c = fgetc(f))
-			values[i] = values[i] * 10 + (c - '0');
-	}
-	if (i != 3 || (c != ' ' && c != '\t' && c != '\r' && c != '\n') || !values[0] || !values[1]
-		|| values[0] > 1 << 14 || values[1] > 1 << 14 || !values[2] || values[2] > 255)
+	if (i == 3 && (c == ' ' || c == '\t' || c == '\r' || c == '\n') && values[0] && values[1]
+		&& values[0] <= 1 << 14 && values[1] <= 1 << 14 && values[2] && values[2] <= 255)
 	{
-		fclose(f);
-		return EFormat;
-	}
-	scan->width = values[0];
-	scan->height = values[1];
-	size = (size_t)scan->width * scan->height;
-	scan->pixels = malloc(size);
-	if (!scan->pixels)
-	{
-		fclose(f);
-		return EOutOfMemory;
-	}
-	if (fread(scan->pixels, 1, size, f) != size)
-	{
-		fclose(f);
-		return EFormat;
+		size_t size = (size_t)values[0] * values[1];
+		scan->width = values[0];
+		scan->height = values[1];
+		scan->pixels = malloc(size);
+		result = !scan->pixels ? EOutOfMemory : fread(scan->pixels, 1, size, f) == size ? Ok : EFormat;
 	}
 	fclose(f);
-	return Ok;
+	return result;
 }
 
 /* The scan's contrast: the standard deviation of its grey levels doubled, at most 255. */
