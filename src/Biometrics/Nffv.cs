@@ -179,13 +179,14 @@ namespace Neurotec.Biometrics
 		}
 
 		/// <summary>
-		/// Does not dispose the user wrappers or the collection, and it has no finalizer, so the
-		/// native session stays open until this is called.
+		/// Disposes the user wrappers with the session; it has no finalizer, so the native session
+		/// stays open until this is called.
 		/// </summary>
 		public void Dispose()
 		{
 			if (!disposed)
 			{
+				users.Dispose();
 				NffvUninitialize();
 				disposed = true;
 			}
