@@ -46,7 +46,7 @@ namespace Neurotec
 		/// A fixed code per type; -12 marks an argument out of range, and each wrapper type uses a
 		/// different value.
 		/// </summary>
-		public int Code { get { return -12; } }
+		public int Code { get { return NResult.EArgumentOutOfRange; } }
 
 		public string UnmanagedStackTrace { get { return this.callStack; } }
 
@@ -79,7 +79,7 @@ namespace Neurotec
 
 		public override string StackTrace { get { return callStack + base.StackTrace; } }
 
-		public int Code { get { return -13; } }
+		public int Code { get { return NResult.EFormat; } }
 
 		public string UnmanagedStackTrace { get { return this.callStack; } }
 
@@ -112,7 +112,7 @@ namespace Neurotec
 
 		public override string StackTrace { get { return callStack + base.StackTrace; } }
 
-		public int Code { get { return -14; } }
+		public int Code { get { return NResult.EIO; } }
 
 		public string UnmanagedStackTrace { get { return this.callStack; } }
 
@@ -146,7 +146,7 @@ namespace Neurotec
 
 		public override string StackTrace { get { return callStack + base.StackTrace; } }
 
-		public int Code { get { return -15; } }
+		public int Code { get { return NResult.EEndOfStream; } }
 
 		public string UnmanagedStackTrace { get { return this.callStack; } }
 
@@ -180,7 +180,7 @@ namespace Neurotec
 
 		public override string StackTrace { get { return callStack + base.StackTrace; } }
 
-		public int Code { get { return -90; } }
+		public int Code { get { return NResult.EExternal; } }
 
 		public string UnmanagedStackTrace { get { return this.callStack; } }
 

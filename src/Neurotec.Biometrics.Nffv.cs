@@ -29,7 +29,7 @@ namespace Neurotec
 		/// Defaults the code to -100; subclasses pass their own code through the next constructor.
 		/// </summary>
 		internal ParameterException(string message, string callStack, Exception innerException)
-			: this(-100, message, callStack, innerException)
+			: this(NResult.EParameter, message, callStack, innerException)
 		{
 		}
 
@@ -60,7 +60,7 @@ namespace Neurotec
 		/// Fixes the code at -101 while staying catchable as ParameterException.
 		/// </summary>
 		internal ParameterReadOnlyException(string message, string callStack, Exception innerException)
-			: base(-101, message, callStack, innerException)
+			: base(NResult.EParameterReadOnly, message, callStack, innerException)
 		{
 		}
 	}
@@ -74,7 +74,7 @@ namespace Neurotec
 		}
 
 		internal NotRegisteredException(string message, string callStack, Exception innerException)
-			: base(-200, message, callStack, innerException)
+			: base(NResult.ENotRegistered, message, callStack, innerException)
 		{
 		}
 	}
