@@ -25,7 +25,7 @@ namespace Neurotec
 				return null; // error message not available
 			// Capacity is the length the native side reported, so the second call can write the
 			// whole message.
-			StringBuilder textBuilder = new StringBuilder((int)len);
+			StringBuilder textBuilder = new StringBuilder(len);
 			if (NffvGetErrorMessage(code, textBuilder) == -1)
 				return null; // error message not available
 			// For example message "Failed" and code -1 give "Failed. Code: -1".

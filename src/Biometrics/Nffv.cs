@@ -152,8 +152,7 @@ namespace Neurotec.Biometrics
 		public NffvUser Enroll(UInt32 timeout, out NffvStatus status)
 		{
 			IntPtr handle;
-			int result = NffvEnroll(timeout, out status, out handle);
-			NResult.Check(result);
+			NResult.Check(NffvEnroll(timeout, out status, out handle));
 			GC.KeepAlive(this);
 			if (handle != IntPtr.Zero)
 			{
@@ -280,9 +279,9 @@ namespace Neurotec.Biometrics
 			{
 				// Disposes every wrapper; the list itself is emptied by the caller or the base
 				// Clear.
-				for (int i = InnerList.Count - 1, j = 0; j <= i; j++)
+				for (int i = 0; i != InnerList.Count; i++)
 				{
-					RemoveInternal(((NffvUser)InnerList[j]));
+					RemoveInternal(((NffvUser)InnerList[i]));
 				}
 			}
 
