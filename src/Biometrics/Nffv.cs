@@ -96,7 +96,7 @@ namespace Neurotec.Biometrics
 		#endregion
 
 		#region Constructors
-		private Nffv(Object foo)
+		private Nffv(Object initialized)
 			: base()
 		{
 			disposed = false;
